@@ -80,15 +80,15 @@ namespace GameHost {
 
     public void Frames(int count) { for (int i = 0; i < count; i++) Engine.Frame(); }
 
-    /// <summary>Runs one command, then half a second of frames.</summary>
-    public void Execute(string line) {
+    /// <summary>Runs one command, then half a second of frames (or the given count).</summary>
+    public void Execute(string line, int frames = FramesPerCommand) {
       line = line.Trim();
       if (line.Length == 0 || line.StartsWith("#")) return;
       string[] a = line.Split(' ');
       string rest = line.Substring(a[0].Length).Trim();
       try { Command(a, rest); }
       catch (Exception e) when (e is ArgumentException || e is FormatException || e is IndexOutOfRangeException || e is InvalidOperationException || e is KeyNotFoundException) { output.WriteLine("! " + line + ": " + e.Message); }
-      if (!Quit) Frames(FramesPerCommand);
+      if (!Quit) Frames(frames);
     }
 
     void Command(string[] a, string rest) {
@@ -251,8 +251,10 @@ namespace GameHost {
 
     void Type(int nth, string text) {
       var fields = Elements().OfType<TMP_InputField>().ToList();
-      if (fields.Count < nth) throw new ArgumentException("no input field " + nth);
-      StandaloneInputModule.QueueClick(fields[nth - 1].gameObject);
+      // A negative number counts from the last field.
+      int index = nth < 0 ? fields.Count + nth : nth - 1;
+      if (index < 0 || index >= fields.Count) throw new ArgumentException("no input field " + nth);
+      StandaloneInputModule.QueueClick(fields[index].gameObject);
       Frames(1);
       StandaloneInputModule.QueueTyping((text.Length == 0 ? "\b" : text) + "\n");
     }
@@ -274,10 +276,14 @@ namespace GameHost {
       s.AppendLine("   survivor=" + (user.userProfile.GetSurvivorPreference() ? user.userProfile.GetSurvivorPreference().cachedName : "-") + " · run=" + (Run.instance ? "stage " + (Run.instance.stageClearCount + 1) : "none") + " · body=" + (user.cachedBody ? user.cachedBody.name : "none") + " · host=" + NetworkServer.active + " · plugin=" + string.Join(",", Plugins.Select(p => p.enabled ? "enabled" : "disabled")));
       foreach (GameObject dock in Engine.Objects.Where(o => o.name == "BeginnerBuilds_AdviceHUD" && o.transform.parent.gameObject.activeInHierarchy)) {
         var r = (RectTransform)dock.transform;
-        s.AppendLine("   dock: " + (dock.activeSelf ? "at " + r.anchoredPosition + " scale " + Format(r.localScale.x) + " opacity " + Format(dock.GetComponent<Image>().color.a) : "hidden"));
+        var corners = new Vector3[4];
+        r.GetWorldCorners(corners);
+        s.AppendLine("   dock: " + (dock.activeSelf ? "top-left at (" + Format(corners[1].x) + ", " + Format(UnityEngine.Screen.height - corners[1].y) + ") px, scale " + Format(r.localScale.x) + ", opacity " + Format(dock.GetComponent<Image>().color.a) : "hidden"));
       }
+      foreach (GameObject menu in Engine.Objects.Where(o => o.name == "Menu" && o.activeInHierarchy && o.transform.parent.name == "BeginnerBuilds_NativeModal"))
+        s.AppendLine("   menu: scale " + Format(menu.transform.localScale.x) + " of canvas " + Format(((RectTransform)menu.transform.parent).rect.width) + "x" + Format(((RectTransform)menu.transform.parent).rect.height));
       foreach (Component e in Elements()) {
-        if (e is Button b) s.AppendLine("   [" + Label(b) + "]" + (b.interactable ? "" : " (disabled)") + Badge(b));
+        if (e is Button b) s.AppendLine("   [" + Label(b) + "]" + (b.interactable ? "" : " (disabled)") + (Selected(b) ? " (selected)" : "") + Badge(b));
         else if (e is Slider slider) s.AppendLine("   <slider " + Format(slider.value) + " of " + Format(slider.minValue) + ".." + Format(slider.maxValue) + ">");
         else if (e is TMP_InputField field) s.AppendLine("   {" + field.text + "}" + (field.isFocused ? " editing" : ""));
         else if (e is Image image) s.AppendLine("   (icon " + image.sprite.name + ")");
@@ -285,6 +291,9 @@ namespace GameHost {
       }
       return s.ToString();
     }
+
+    /// <summary>A selected menu button is drawn with a gold label.</summary>
+    static bool Selected(Button button) { var t = button.GetComponentInChildren<TMP_Text>(); return t && t.color.r > .9f && t.color.b < .5f; }
 
     static string Badge(Button button) {
       var mark = button.GetComponentsInChildren<TMP_Text>().FirstOrDefault(t => t.name == "Level");
