@@ -117,6 +117,7 @@ namespace GameHost {
         case "wait": Frames((int)(float.Parse(a[1], CultureInfo.InvariantCulture) * 60)); break;
         case "scoreboard": Need(hud).scoreboardPanel.SetActive(a[1] == "on"); break;
         case "allies": Allies(int.Parse(a[1])); break;
+        case "mouse": Input.mousePosition = new Vector3(float.Parse(a[1], CultureInfo.InvariantCulture), float.Parse(a[2], CultureInfo.InvariantCulture)); break;
         case "resolution": UnityEngine.Screen.SetResolution(int.Parse(a[1]), int.Parse(a[2]), true); break;
         case "host": NetworkServer.active = true; break;
         case "client": NetworkServer.active = false; break;
@@ -282,6 +283,8 @@ namespace GameHost {
       }
       foreach (GameObject menu in Engine.Objects.Where(o => o.name == "Menu" && o.activeInHierarchy && o.transform.parent.name == "BeginnerBuilds_NativeModal"))
         s.AppendLine("   menu: scale " + Format(menu.transform.localScale.x) + " of canvas " + Format(((RectTransform)menu.transform.parent).rect.width) + "x" + Format(((RectTransform)menu.transform.parent).rect.height));
+      foreach (Graphic pointer in UnityEngine.Object.FindObjectsOfType<Graphic>().Where(g => g.name == "VisiblePointer"))
+        s.AppendLine("   pointer: " + pointer.Mesh.currentVertCount + " vertices at " + pointer.rectTransform.anchoredPosition);
       foreach (Component e in Elements()) {
         if (e is Button b) s.AppendLine("   [" + Label(b) + "]" + (b.interactable ? "" : " (disabled)") + (Selected(b) ? " (selected)" : "") + Badge(b));
         else if (e is Slider slider) s.AppendLine("   <slider " + Format(slider.value) + " of " + Format(slider.minValue) + ".." + Format(slider.maxValue) + ">");

@@ -92,6 +92,8 @@ namespace BeginnerBuilds.Tests {
         Assert.Contains("dock: hidden", game.Screen);
         game.Run("press F3", "press F2", "click 显示与操作", "click 已开启 4", "slider HUD横向位置 0.5", "slider 背景不透明度 0.3", "press F2");
         Assert.Contains("dock: top-left at (784, 186.48) px, scale 1, opacity 0.3", game.Screen);
+        game.Run("press F2", "resolution 800 1000");
+        Assert.Contains("menu: scale 0.81", game.Screen);
       }
     }
 
@@ -167,7 +169,8 @@ namespace BeginnerBuilds.Tests {
     [Fact]
     public void J9_MenuIsolatesInputAndEscClosesInOrder() {
       using (var game = new Game()) {
-        game.Run("survivor CommandoBody", "run start", "press Space", "press F2", "press Space");
+        game.Run("survivor CommandoBody", "run start", "press Space", "mouse 960 540", "press F2", "press Space");
+        Assert.Contains("pointer: 8 vertices at (0.00, 0.00)", game.Screen);
         Assert.Contains("cursor=None/hidden · events=BeginnerBuilds_NativeModal · enabled event systems 1 · maps Gameplay=off,UI=off · player actions 1", game.Screen);
         game.Run("click 配装与体验", "click 体验：确认补齐", "click 预览并应用配装", "press Escape");
         Assert.DoesNotContain("确认修改当前配装", game.Screen);
