@@ -97,7 +97,7 @@ namespace GameHost {
         case "variant": user.userProfile.SetSkillVariant(BodyCatalog.FindBodyIndex(a[1]), int.Parse(a[2]), uint.Parse(a[3])); break;
         case "run": if (a[1] == "start") StartRun(); else EndRun(); break;
         case "stage": Need(Run.instance).stageClearCount++; if (body) Spawn(body.name.Replace("(Clone)", "")); break;
-        case "spawn": Spawn(a.Length > 1 ? a[1] : user.userProfile.GetSurvivorPreference().cachedName); break;
+        case "spawn": Spawn(a.Length > 1 ? a[1] : Need(user.userProfile.GetSurvivorPreference()).cachedName); break;
         case "die": Despawn(); break;
         case "give": Need(master).GiveItemPermanent(Item(a[1]), Count(a)); break;
         case "temp": Need(master).GiveItemTemp(Item(a[1]), Count(a)); break;
@@ -111,7 +111,7 @@ namespace GameHost {
         case "press": Input.Press(Key(a[1])); break;
         case "hold": Input.Hold(Key(a[1])); break;
         case "release": Input.Release(Key(a[1])); break;
-        case "click": Click(a.Length > 2 && int.TryParse(a[a.Length - 1], out int nth) ? rest.Substring(0, rest.LastIndexOf(' ')) : rest, a.Length > 2 && int.TryParse(a[a.Length - 1], out nth) ? nth : 1); break;
+        case "click": { int nth = 1; bool numbered = a.Length > 2 && int.TryParse(a[a.Length - 1], out nth); Click(numbered ? rest.Substring(0, rest.LastIndexOf(' ')) : rest, numbered ? nth : 1); break; }
         case "type": Type(int.Parse(a[1]), rest.Substring(a[1].Length).TrimStart()); break;
         case "slider": SetSlider(rest.Substring(0, rest.LastIndexOf(' ')), float.Parse(a[a.Length - 1], CultureInfo.InvariantCulture)); break;
         case "wait": Frames((int)(float.Parse(a[1], CultureInfo.InvariantCulture) * 60)); break;
