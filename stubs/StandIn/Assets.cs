@@ -10,7 +10,7 @@ namespace UnityEngine.Networking {
 
 namespace UnityEngine.ResourceManagement.AsyncOperations {
   public enum AsyncOperationStatus { None, Succeeded, Failed }
-  internal sealed class Operation { internal object Key, Asset; internal int StartFrame; internal bool Released; }
+  internal sealed class Operation { internal object Asset; internal int StartFrame; internal bool Released; }
   public struct AsyncOperationHandle<TObject> {
     internal Operation operation;
     public bool IsValid() { return operation != null && !operation.Released; }
@@ -32,7 +32,7 @@ namespace UnityEngine.AddressableAssets {
     public static AsyncOperationHandle<TObject> LoadAssetAsync<TObject>(object key) {
       Object asset;
       Catalog.TryGetValue(key, out asset);
-      return new AsyncOperationHandle<TObject> { operation = new Operation { Key = key, Asset = asset, StartFrame = Time.frameCount } };
+      return new AsyncOperationHandle<TObject> { operation = new Operation { Asset = asset, StartFrame = Time.frameCount } };
     }
     public static void Release<TObject>(AsyncOperationHandle<TObject> handle) {
       if (!handle.IsValid()) throw new InvalidOperationException("Attempting to release an invalid handle.");

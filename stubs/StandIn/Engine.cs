@@ -20,7 +20,6 @@ namespace UnityEngine {
     public static bool operator !=(Object a, Object b) { return !(a == b); }
     public override bool Equals(object other) { return other is Object o ? this == o : other == null && !this; }
     public override int GetHashCode() { return id; }
-    public override string ToString() { return name; }
     public static void Destroy(Object target) { Engine.QueueDestroy(target); }
     /// <summary>Components of type T on active GameObjects, in creation order.</summary>
     public static T[] FindObjectsOfType<T>() where T : Object {
@@ -36,7 +35,6 @@ namespace UnityEngine {
     internal readonly List<Component> components = new List<Component>();
     bool active = true;
     public Transform transform { get; private set; }
-    public GameObject() : this("New Game Object") { }
     public GameObject(string name, params Type[] types) {
       this.name = name;
       Engine.objects.Add(this);
@@ -121,12 +119,10 @@ namespace UnityEngine {
     internal Transform parentTransform;
     internal readonly List<Transform> children = new List<Transform>();
     Vector3 scale = Vector3.one;
-    public Transform parent { get { return parentTransform; } set { SetParent(value); } }
+    public Transform parent { get { return parentTransform; } }
     public virtual Vector3 localScale { get { return scale; } set { scale = value; } }
-    public Vector3 localPosition { get; set; }
     public int childCount { get { return children.Count; } }
     public Transform GetChild(int index) { return children[index]; }
-    public void SetParent(Transform value) { SetParent(value, true); }
     public void SetParent(Transform value, bool worldPositionStays) {
       bool before = gameObject.activeInHierarchy;
       if (parentTransform != null) parentTransform.children.Remove(this);
@@ -135,7 +131,7 @@ namespace UnityEngine {
       Engine.ActivationChanged(gameObject, before);
     }
     public void SetAsLastSibling() { if (parentTransform != null) { parentTransform.children.Remove(this); parentTransform.children.Add(this); } }
-    internal virtual Vector3 Origin { get { return localPosition; } }
+    internal virtual Vector3 Origin { get { return new Vector3(0, 0, 0); } }
     public Vector3 TransformPoint(Vector3 point) {
       Vector3 s = localScale, o = Origin;
       var inParent = new Vector3(o.x + s.x * point.x, o.y + s.y * point.y, o.z + s.z * point.z);
@@ -209,7 +205,7 @@ namespace UnityEngine {
     internal static readonly List<Behaviour> behaviours = new List<Behaviour>();
     static readonly List<Object> doomed = new List<Object>();
     static readonly Dictionary<(Type, string), MethodInfo> messages = new Dictionary<(Type, string), MethodInfo>();
-    public const float FrameSeconds = 1f / 60f;
+    const float FrameSeconds = 1f / 60f;
     /// <summary>Every live GameObject, in creation order, for the host's screen print.</summary>
     public static IEnumerable<GameObject> Objects { get { return objects.Where(o => o).ToArray(); } }
 
@@ -351,7 +347,6 @@ namespace UnityEngine {
     public Color(float r, float g, float b, float a = 1f) { this.r = r; this.g = g; this.b = b; this.a = a; }
     public static Color clear { get { return new Color(0, 0, 0, 0); } }
     public static Color white { get { return new Color(1, 1, 1, 1); } }
-    public static implicit operator Color(Color32 c) { return new Color(c.r / 255f, c.g / 255f, c.b / 255f, c.a / 255f); }
     public override string ToString() { return string.Format(System.Globalization.CultureInfo.InvariantCulture, "RGBA({0:0.000}, {1:0.000}, {2:0.000}, {3:0.000})", r, g, b, a); }
   }
 
@@ -368,7 +363,6 @@ namespace UnityEngine {
     public static Vector2 Scale(Vector2 a, Vector2 b) { return new Vector2(a.x * b.x, a.y * b.y); }
     public static Vector2 operator +(Vector2 a, Vector2 b) { return new Vector2(a.x + b.x, a.y + b.y); }
     public static Vector2 operator -(Vector2 a, Vector2 b) { return new Vector2(a.x - b.x, a.y - b.y); }
-    public static Vector2 operator *(Vector2 a, float d) { return new Vector2(a.x * d, a.y * d); }
     public static implicit operator Vector3(Vector2 v) { return new Vector3(v.x, v.y, 0); }
     public static implicit operator Vector2(Vector3 v) { return new Vector2(v.x, v.y); }
     public override string ToString() { return string.Format(System.Globalization.CultureInfo.InvariantCulture, "({0:0.00}, {1:0.00})", x, y); }
@@ -377,7 +371,6 @@ namespace UnityEngine {
   public struct Vector3 {
     public float x, y, z;
     public Vector3(float x, float y, float z = 0) { this.x = x; this.y = y; this.z = z; }
-    public static Vector3 zero { get { return new Vector3(0, 0, 0); } }
     public static Vector3 one { get { return new Vector3(1, 1, 1); } }
     public static Vector3 operator *(Vector3 a, float d) { return new Vector3(a.x * d, a.y * d, a.z * d); }
     public override string ToString() { return string.Format(System.Globalization.CultureInfo.InvariantCulture, "({0:0.00}, {1:0.00}, {2:0.00})", x, y, z); }

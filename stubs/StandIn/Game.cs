@@ -179,13 +179,12 @@ namespace RoR2 {
   }
 
   public class ArtifactDef : ScriptableObject {
-    public ArtifactIndex artifactIndex;
     public string nameToken, cachedName;
   }
   public static class ArtifactCatalog {
     static ArtifactDef[] defs = new ArtifactDef[0];
     public static int artifactCount { get { return defs.Length; } }
-    public static void SetArtifactDefs(ArtifactDef[] value) { defs = value; for (int i = 0; i < defs.Length; i++) defs[i].artifactIndex = (ArtifactIndex)i; }
+    public static void SetArtifactDefs(ArtifactDef[] value) { defs = value; }
     public static ArtifactDef GetArtifactDef(ArtifactIndex index) { int i = (int)index; return i >= 0 && i < defs.Length ? defs[i] : null; }
     public static ArtifactDef FindArtifactDef(string name) { return defs.FirstOrDefault(d => d.cachedName == name); }
   }
@@ -317,11 +316,8 @@ namespace RoR2 {
 
   public class GenericPickupController : MonoBehaviour {
     public struct CreatePickupInfo { public UniquePickup pickup; }
-    public UniquePickup pickup;
     public static GenericPickupController CreatePickup(CreatePickupInfo info) {
-      var controller = new GameObject("GenericPickup").AddComponent<GenericPickupController>();
-      controller.pickup = info.pickup;
-      return controller;
+      return new GameObject("GenericPickup " + info.pickup.pickupIndex).AddComponent<GenericPickupController>();
     }
   }
 

@@ -19,8 +19,7 @@ namespace BepInEx {
   public sealed class BepInPlugin : Attribute {
     public string GUID { get; private set; }
     public string Name { get; private set; }
-    public string Version { get; private set; }
-    public BepInPlugin(string GUID, string Name, string Version) { this.GUID = GUID; this.Name = Name; this.Version = Version; }
+    public BepInPlugin(string GUID, string Name, string Version) { this.GUID = GUID; this.Name = Name; }
   }
 
   public static class Paths { public static string ConfigPath { get; set; } = "BepInEx/config"; }
@@ -69,7 +68,6 @@ namespace BepInEx.Configuration {
     // Values read from the file that no Bind has claimed yet; they are written back on Save.
     readonly Dictionary<(string, string), string> stored = new Dictionary<(string, string), string>();
     public bool SaveOnConfigSet { get; set; } = true;
-    public string ConfigFilePath { get { return path; } }
     public ConfigFile(string path, bool saveOnInit) {
       this.path = path;
       string section = "";

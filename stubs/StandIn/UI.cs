@@ -47,12 +47,11 @@ namespace UnityEngine.Events {
 namespace UnityEngine.UI {
   public sealed class VertexHelper {
     public readonly List<Vector3> Positions = new List<Vector3>();
-    public readonly List<Color32> Colors = new List<Color32>();
-    public readonly List<int> Triangles = new List<int>();
     public int currentVertCount { get { return Positions.Count; } }
-    public void Clear() { Positions.Clear(); Colors.Clear(); Triangles.Clear(); }
-    public void AddVert(Vector3 position, Color32 color, Vector2 uv0) { Positions.Add(position); Colors.Add(color); }
-    public void AddTriangle(int a, int b, int c) { Triangles.Add(a); Triangles.Add(b); Triangles.Add(c); }
+    public void Clear() { Positions.Clear(); }
+    public void AddVert(Vector3 position, Color32 color, Vector2 uv0) { Positions.Add(position); }
+    // Nothing is rendered, so the triangles are not kept.
+    public void AddTriangle(int a, int b, int c) { }
   }
   public class Graphic : MonoBehaviour {
     /// <summary>The mesh built by OnPopulateMesh when the graphic was last enabled.</summary>
