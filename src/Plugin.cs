@@ -1500,7 +1500,7 @@ namespace BeginnerBuilds
                 y += 84;
                 Button("保存并预览HUD", content, 0, y, 220, 36, () => { p.Config.Save(); p.SetOpen(false); });
                 Button("完全透明", content, 234, y, 150, 36, () => p.hudOpacity.Value = 0f);
-                Button("恢复HUD默认", content, 530, y, 220, 36, () => { p.hudAutoDock.Value = true; p.hudOpacity.Value = .10f; p.nativeHudScale.Value = .85f; p.hudX.Value = .015f; p.hudY.Value = .21f; p.hudShowEquipment.Value = false; p.showHud.Value = true; });
+                Button("恢复HUD默认", content, 530, y, 220, 36, () => { p.hudAutoDock.Value = true; p.hudOpacity.Value = .08f; p.nativeHudScale.Value = 1f; p.hudX.Value = .015f; p.hudY.Value = .21f; p.hudShowEquipment.Value = true; p.showHud.Value = true; });
                 y += 56;
                 Button("清空本局忽略（" + p.ignoredItems.Count + "）", content, 0, y, 260, 36, () => { p.ignoredItems.Clear(); p.lastIgnored = ""; p.Refresh(); });
                 Button("重新加载图标", content, 530, y, 220, 36, () => { p.iconAssets.Dispose(); p.iconAssets = new IconAssets(s => p.Logger.LogWarning(s)); });
@@ -1513,7 +1513,7 @@ namespace BeginnerBuilds
                 Button("导出界面与掉落诊断", content, 0, y, 240, 36, p.ExportDiagnostics);
                 Button("清理并重建助手界面", content, 530, y, 260, 36, p.RebuildAssistantUi);
                 y += 54;
-                Text("InputHelp", content, 0, y, width, 76, 14, Muted, "打开助手时会隔离后方菜单和角色输入。Esc只关闭当前助手，不会顺带操作暂停菜单；关闭后恢复此前输入状态。\nHUD默认只保留白、绿两条建议，主动装备和红装可以按需开启。", true);
+                Text("InputHelp", content, 0, y, width, 76, 14, Muted, "打开助手时会隔离后方菜单和角色输入。Esc只关闭当前助手，不会顺带操作暂停菜单；关闭后恢复此前输入状态。\nHUD默认显示白、绿两条建议和主动装备，红装可以按需开启。", true);
                 y += 90;
             }
             void Routes()
