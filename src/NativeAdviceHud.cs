@@ -56,7 +56,7 @@ namespace BeginnerBuilds {
   /// A manual position uses normalized anchors with Y flipped, so 0 means top. Auto-dock starts
   /// from fractional defaults of the parent size that the native elements below can push.
   /// </summary>
-  void Dock(float height){var plugin=Plugin.Instance;if(!plugin.NativeHudAutoDock){dockVisible=true;Vector2 p=new Vector2(plugin.NativeHudX,1-plugin.NativeHudY);root.anchorMin=root.anchorMax=root.pivot=p;root.anchoredPosition=Vector2.zero;root.localScale=Vector3.one*plugin.NativeHudScale;return;}var parent=(RectTransform)root.parent;float width=parent.rect.width,top=parent.rect.height;float x=width*.055f,y=top*.16f,right=x+180,portraitBottom=top*.74f;
+  void Dock(float height){var plugin=Plugin.Instance;if(!plugin.NativeHudAutoDock){dockVisible=true;Vector2 p=new Vector2(plugin.NativeHudX,1-plugin.NativeHudY);root.anchorMin=root.anchorMax=root.pivot=p;root.anchoredPosition=Vector2.zero;root.localScale=Vector3.one*plugin.NativeHudScale;return;}var parent=(RectTransform)root.parent;float width=parent.rect.width,parentHeight=parent.rect.height;float x=width*.055f,y=parentHeight*.16f,right=x+180,portraitBottom=parentHeight*.74f;
    if(hud.moneyText&&hud.moneyText.gameObject.activeInHierarchy){Rect bounds=Bounds(hud.moneyText.GetComponent<RectTransform>());x=bounds.xMin;y=Mathf.Max(y,bounds.yMax);right=Mathf.Max(right,bounds.xMax);}
    foreach(GameObject coin in new[]{hud.lunarCoinContainer,hud.voidCoinContainer}){if(coin!=null&&coin.activeInHierarchy){var rt=coin.GetComponent<RectTransform>();if(rt!=null){Rect bounds=Bounds(rt);y=Mathf.Max(y,bounds.yMax);}}}
    // Cash, Void coins and Lunar coins live on one native top-left group.  The
@@ -66,9 +66,9 @@ namespace BeginnerBuilds {
    if(hud.allyCardManager)foreach(var card in hud.allyCardManager.GetComponentsInChildren<AllyCardController>()){if(card&&card.gameObject.activeInHierarchy&&card.rectTransform){Rect bounds=Bounds(card.rectTransform);if(bounds.width>0&&bounds.height>0){x=Mathf.Min(x,bounds.xMin);y=Mathf.Max(y,bounds.yMax);right=Mathf.Max(right,bounds.xMax);}}}
    // Never use the shield/health pair as a safe left dock; only its top edge is
    // a boundary for a bottom-left survivor portrait.
-   if(hud.healthBar){Rect bounds=Bounds(hud.healthBar.GetComponent<RectTransform>());if(bounds.yMin>top*.5f)portraitBottom=Mathf.Min(portraitBottom,bounds.yMin-16);}
+   if(hud.healthBar){Rect bounds=Bounds(hud.healthBar.GetComponent<RectTransform>());if(bounds.yMin>parentHeight*.5f)portraitBottom=Mathf.Min(portraitBottom,bounds.yMin-16);}
    // 352 is the dock width from NativeHudLayout.
-   var result=HudDockLayout.Place(width,top,x,startY,y,right,portraitBottom,352,height,plugin.NativeHudScale);
+   var result=HudDockLayout.Place(width,parentHeight,x,startY,y,right,portraitBottom,352,height,plugin.NativeHudScale);
    // When there is no room, the position is left unchanged and LateUpdate hides the dock.
    dockVisible=result.Visible;if(!dockVisible)return;
    root.anchorMax=root.anchorMin=root.pivot=new Vector2(0,1);root.anchoredPosition=new Vector2(result.X,-result.Y);root.localScale=Vector3.one*result.Scale;
