@@ -67,8 +67,7 @@ namespace BeginnerBuilds {
    // Never use the shield/health pair as a safe left dock; only its top edge is
    // a boundary for a bottom-left survivor portrait.
    if(hud.healthBar){Rect bounds=Bounds(hud.healthBar.GetComponent<RectTransform>());if(bounds.yMin>parentHeight*.5f)portraitBottom=Mathf.Min(portraitBottom,bounds.yMin-16);}
-   // 352 is the dock width from NativeHudLayout.
-   var result=HudDockLayout.Place(width,parentHeight,x,startY,y,right,portraitBottom,352,height,plugin.NativeHudScale);
+   var result=HudDockLayout.Place(width,parentHeight,x,startY,y,right,portraitBottom,NativeHudLayout.Width,height,plugin.NativeHudScale);
    // When there is no room, the position is left unchanged and LateUpdate hides the dock.
    dockVisible=result.Visible;if(!dockVisible)return;
    root.anchorMax=root.anchorMin=root.pivot=new Vector2(0,1);root.anchoredPosition=new Vector2(result.X,-result.Y);root.localScale=Vector3.one*result.Scale;
@@ -80,7 +79,7 @@ namespace BeginnerBuilds {
    // The footer follows the height so it stays at the bottom whatever the row count.
    background.color=new Color(.045f,.045f,.04f,plugin.NativeHudOpacity);title.text="下一件推荐 · "+plugin.NativeHudRole;Place(footer.rectTransform,12,height-22,330,20);footer.text="F2 详细配装     F3 隐藏";
    // Rows are 46 units apart and start under the 28-unit title area.
-   for(int i=0;i<rows.Count;i++){var row=rows[i];row.Root.gameObject.SetActive(i<count);if(i>=count)continue;var item=items[i];Place(row.Root,12,28+i*46,328,46);row.Icon.sprite=item.Icon;row.Icon.enabled=item.Icon!=null;row.Accent.color=item.Color;row.Loading.gameObject.SetActive(item.Icon==null);row.Loading.text=item.IconState;row.Name.text=item.Name;row.Name.color=new Color(.92f,.92f,.87f);row.Detail.text=item.Detail;}
+   for(int i=0;i<rows.Count;i++){var row=rows[i];row.Root.gameObject.SetActive(i<count);if(i>=count)continue;var item=items[i];Place(row.Root,12,28+i*NativeHudLayout.RowHeight,328,NativeHudLayout.RowHeight);row.Icon.sprite=item.Icon;row.Icon.enabled=item.Icon!=null;row.Accent.color=item.Color;row.Loading.gameObject.SetActive(item.Icon==null);row.Loading.text=item.IconState;row.Name.text=item.Name;row.Name.color=new Color(.92f,.92f,.87f);row.Detail.text=item.Detail;}
   }
   /// <summary>
   /// The dock is a child of the HUD container, not of this object, so it has to be destroyed here.

@@ -1352,7 +1352,7 @@ namespace BeginnerBuilds
                 scroll.horizontal = false; scroll.vertical = true;
                 scroll.movementType = ScrollRect.MovementType.Clamped;
                 scroll.scrollSensitivity = 28;
-                content = Box("Content", clip.transform); content.sizeDelta = new Vector2(1010, 606);
+                content = Box("Content", clip.transform); content.sizeDelta = new Vector2(width, 606);
                 scroll.viewport = clip.rectTransform; scroll.content = content;
                 y = 0;
                 Image rail = Panel("ScrollRail", body, 1022, 0, 8, 606, new Color(1, 1, 1, .035f));
@@ -1492,8 +1492,8 @@ namespace BeginnerBuilds
                 Text("NativePicker", content, 0, y, w, 58, 14, Muted, "统率使用原版界面与鼠标\nS 首选 · A 优先 · B 可选 · C 备选", true);
                 Slider("背景不透明度", 530, y, w, 0f, .6f, () => p.hudOpacity.Value, v => p.hudOpacity.Value = v);
                 y += 78;
-                Toggle("自动避让队友与无人机", 0, y, 480, () => p.hudAutoDock.Value, v => p.hudAutoDock.Value = v);
-                Text("DockHelp", content, 530, y, 480, 40, 13, Muted, "自动模式跟随左侧HUD；关闭后使用下方手动位置。", true);
+                Toggle("自动避让队友与无人机", 0, y, w, () => p.hudAutoDock.Value, v => p.hudAutoDock.Value = v);
+                Text("DockHelp", content, 530, y, w, 40, 13, Muted, "自动模式跟随左侧HUD；关闭后使用下方手动位置。", true);
                 y += 52;
                 Slider("HUD横向位置", 0, y, w, 0f, 1f, () => p.hudX.Value, v => p.hudX.Value = v);
                 Slider("HUD纵向位置", 530, y, w, 0f, 1f, () => p.hudY.Value, v => p.hudY.Value = v);
@@ -1506,8 +1506,8 @@ namespace BeginnerBuilds
                 Button("重新加载图标", content, 530, y, 220, 36, () => { p.iconAssets.Dispose(); p.iconAssets = new IconAssets(s => p.Logger.LogWarning(s)); });
                 y += 58;
                 Text("HelpGroup", content, 0, y, width, 28, 19, Gold, "新手引导与界面恢复"); y += 40;
-                Toggle("显示新手简明提示", 0, y, 480, () => p.beginnerHelp.Value, v => p.beginnerHelp.Value = v);
-                Toggle("统率展开计算细节", 530, y, 480, () => p.detailInPicker.Value, v => p.detailInPicker.Value = v);
+                Toggle("显示新手简明提示", 0, y, w, () => p.beginnerHelp.Value, v => p.beginnerHelp.Value = v);
+                Toggle("统率展开计算细节", 530, y, w, () => p.detailInPicker.Value, v => p.detailInPicker.Value = v);
                 y += 52;
                 Text("Health", content, 0, y, width, 24, 13, Muted, p.uiHealth); y += 34;
                 Button("导出界面与掉落诊断", content, 0, y, 240, 36, p.ExportDiagnostics);
