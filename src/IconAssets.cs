@@ -18,10 +18,10 @@ namespace BeginnerBuilds {
     /// A sprite already on the def is used directly. Otherwise the call returns null until the
     /// async load finishes, so callers poll each frame.
     /// </summary>
-    internal Sprite Item(ItemDef def){return def?(def.pickupIconSprite?def.pickupIconSprite:Load(((AssetReference)def.GetIconReference())?.RuntimeKey,def.name)):null;}
-    internal Sprite Equipment(EquipmentDef def){return def?(def.pickupIconSprite?def.pickupIconSprite:Load(((AssetReference)def.GetIconReference())?.RuntimeKey,def.name)):null;}
-    internal bool ItemFailed(ItemDef def){return def&&Failed(((AssetReference)def.GetIconReference())?.RuntimeKey);}
-    internal bool EquipmentFailed(EquipmentDef def){return def&&Failed(((AssetReference)def.GetIconReference())?.RuntimeKey);}
+    internal Sprite Item(ItemDef def){return def?(def.pickupIconSprite?def.pickupIconSprite:Load(def.GetIconReference()?.RuntimeKey,def.name)):null;}
+    internal Sprite Equipment(EquipmentDef def){return def?(def.pickupIconSprite?def.pickupIconSprite:Load(def.GetIconReference()?.RuntimeKey,def.name)):null;}
+    internal bool ItemFailed(ItemDef def){return def&&Failed(def.GetIconReference()?.RuntimeKey);}
+    internal bool EquipmentFailed(EquipmentDef def){return def&&Failed(def.GetIconReference()?.RuntimeKey);}
     /// <summary>
     /// A null or empty key counts as failed. A load that is still pending does not.
     /// </summary>

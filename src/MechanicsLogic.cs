@@ -36,7 +36,7 @@ namespace BeginnerBuilds {
    if(p.Id=="BleedOnHit"&&!double.IsNaN(c.PrimaryProc)){double before=ProcChance(.1,p.Have,c.PrimaryProc),after=ProcChance(.1,p.Have+1,c.PrimaryProc);p.Marginal="已核对主要技能触发系数 "+c.PrimaryProc.ToString("0.##")+"：该技能命中流血概率 "+(before*100).ToString("0.#")+"% → "+(after*100).ToString("0.#")+"%；不代表其他技能或每秒伤害。";p.Basis="机制计算";if(after<=before)p.BlockReason="当前主要技能的标准流血触发概率已满";}
    // Example: with 2 stacks the multiplier goes 0.5625 → 0.422. Passive skills, skills without
    // cooldown and manually recharged skills are ignored.
-   if(p.Id=="AlienHead"&&c.Skills.Length>0){if(c.Skills.Where(s=>s.Slot!="被动技能"&&s.Cooldown>0&&!s.ManualRecharge).ToArray().Length==0)p.BlockReason="当前读取到的技能没有基础冷却";else{p.Basis="条件计算";p.Marginal="标准同类冷却系数 "+Math.Pow(.75,p.Have).ToString("0.###")+" → "+Math.Pow(.75,p.Have+1).ToString("0.###")+"；仅对可缩减的技能冷却成立，冷却重置和动作时间另算。";}}
+   if(p.Id=="AlienHead"&&c.Skills.Length>0){if(!c.Skills.Any(s=>s.Slot!="被动技能"&&s.Cooldown>0&&!s.ManualRecharge))p.BlockReason="当前读取到的技能没有基础冷却";else{p.Basis="条件计算";p.Marginal="标准同类冷却系数 "+Math.Pow(.75,p.Have).ToString("0.###")+" → "+Math.Pow(.75,p.Have+1).ToString("0.###")+"；仅对可缩减的技能冷却成立，冷却重置和动作时间另算。";}}
    if(p.Id=="SecondarySkillMagazine"&&c.Skills.Length>0){var s=c.Skills.FirstOrDefault(x=>x.Slot=="次要技能");if(s==null||s.Stock<=0||s.Cooldown<=0)p.BlockReason="未读取到可增加充能的次要技能";else{p.Basis="条件计算";p.Marginal="次要技能标准储备次数 "+(s.Stock+p.Have)+" → "+(s.Stock+p.Have+1)+"；增加储备，不直接提高持续充能速度。";}}
    if(p.Id=="EquipmentMagazine")p.Marginal="多一份主动装备储备有助于集中使用；必须实际使用装备，不能把储备数量直接当作DPS倍率。";
    if(p.Id=="Mushroom"&&c.Body=="EngiBody"&&c.Skills.Any(s=>(s.InternalName??"").Contains("ENGI_SPECIAL_ALT1")||(s.InternalName??"").Contains("WalkerTurret")))p.BlockReason="移动炮台不满足持续静止条件";

@@ -250,7 +250,7 @@ namespace BeginnerBuilds
                     Icon = ItemIcon(d),
                     IconState = iconAssets.ItemFailed(d) ? "?" : "…",
                     Name = Chinese(d.nameToken),
-                    Color = (Color)ColorCatalog.GetColor(d.colorIndex),
+                    Color = ColorCatalog.GetColor(d.colorIndex),
                     Detail = p.Category + " · " + (p.Have == 0 ? "先拿1件" : p.Have >= p.SoftGoal ? "已有基础，比较其他短板" : "已有 " + p.Have + " / 参考 " + p.SoftGoal)
                 });
             }
@@ -356,7 +356,7 @@ namespace BeginnerBuilds
 
         string BeginnerSummary() {
             if (plan == null) return "先在大厅选择角色，进入对局后会按背包更新。";
-            var top = growthPicks.Where(p => p.Actionable).ToList().FirstOrDefault();
+            var top = growthPicks.FirstOrDefault(p => p.Actionable);
             // Recovery and defense picks advise survivability first and mobility picks advise
             // movement. Every other category, or having no pick at all, falls back to its own
             // line.
