@@ -15,8 +15,8 @@ namespace BeginnerBuilds {
     /// Absent ids and negative counts both read as zero stacks, so a bad inventory entry cannot
     /// shrink a multiplier below its base.
     /// </summary>
-    static int N(System.Collections.Generic.IDictionary<string,int> items,string id){int c;return items.TryGetValue(id,out c)?Math.Max(0,c):0;}
-    public static double Product(System.Collections.Generic.IDictionary<string,int> items,double baseCrit,bool close,bool opening,bool attackSpeedApplies=true,double critDamageMultiplier=2){
+    static int N(IDictionary<string,int> items,string id){int c;return items.TryGetValue(id,out c)?Math.Max(0,c):0;}
+    public static double Product(IDictionary<string,int> items,double baseCrit,bool close,bool opening,bool attackSpeedApplies=true,double critDamageMultiplier=2){
       // Each term is an independent multiplier. Effective crit is clamped to 0..100 before scaling
       // by the extra crit damage, and a crit multiplier below 1 is raised to 1. With base crit 1,
       // 2 glasses and multiplier 2 the term is 1 + 0.21*1 = 1.21. One syringe with one crowbar on
@@ -36,7 +36,7 @@ namespace BeginnerBuilds {
       bool close=id=="NearbyDamageBonus",opening=id=="Crowbar";
       if(id!="Syringe"&&id!="CritGlasses"&&!close&&!opening)return null;
       // The copy leaves the caller's inventory unchanged while it adds the hypothetical stack.
-      var after=new System.Collections.Generic.Dictionary<string,int>();
+      var after=new Dictionary<string,int>();
       foreach(var p in context.Inventory)after[p.Key]=p.Value;
       after[id]=N(context.Inventory,id)+1;
       // Before can never be zero, because every factor is at least 1.
@@ -63,8 +63,8 @@ namespace BeginnerBuilds {
   public sealed class DropLedger {
     readonly Dictionary<string,int> counts=new Dictionary<string,int>();
     readonly Queue<string> history=new Queue<string>();
-    public System.Collections.Generic.IEnumerable<System.Collections.Generic.KeyValuePair<string,int>> Counts{get{return counts;}}
-    public System.Collections.Generic.IEnumerable<string> History{get{return history;}}
+    public IEnumerable<KeyValuePair<string,int>> Counts{get{return counts;}}
+    public IEnumerable<string> History{get{return history;}}
     public int Unclassified{get;private set;}
     public string Failure{get;private set;}
     /// <summary>

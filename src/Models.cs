@@ -18,8 +18,8 @@ public sealed class ItemAdvice {
 }
 public sealed class BuildPlan {
     public string Name, Evidence, Play, Confidence, EquipmentId, EquipmentReason;
-    public readonly System.Collections.Generic.List<ItemAdvice> Items = new System.Collections.Generic.List<ItemAdvice>();
-    public readonly System.Collections.Generic.List<string> Warnings = new System.Collections.Generic.List<string>();
+    public readonly List<ItemAdvice> Items = new List<ItemAdvice>();
+    public readonly List<string> Warnings = new List<string>();
     public void Add(string id, int count, int priority, string reason)
     {
         // Each id appears at most once; a repeat keeps the larger count and priority and appends
@@ -34,8 +34,8 @@ public sealed class BuildPlan {
     }
 }
 public static class BuildLogic {
-    public static readonly System.Collections.Generic.Dictionary<string, string> VoidPairs =
-        new System.Collections.Generic.Dictionary<string, string> {
+    public static readonly Dictionary<string, string> VoidPairs =
+        new Dictionary<string, string> {
             {"Bear","BearVoid"},{"CritGlasses","CritGlassesVoid"},{"ChainLightning","ChainLightningVoid"},
             {"Missile","MissileVoid"},{"Mushroom","MushroomVoid"},{"EquipmentMagazine","EquipmentMagazineVoid"},
             {"ExplodeOnDeath","ExplodeOnDeathVoid"},{"BleedOnHit","BleedOnHitVoid"},{"TreasureCache","TreasureCacheVoid"},
@@ -84,7 +84,7 @@ public static class BuildLogic {
         bool certainCritText = Has(all, "必定暴击", "都会造成暴击", "always critically", "guaranteed critical");
         bool turretText = Has(all, "炮塔", "turret");
         bool healingText = Has(all, "治疗", "恢复生命", "heal");
-        var evidence = new System.Collections.Generic.List<string>();
+        var evidence = new List<string>();
         if (rapidText) evidence.Add("主要技能说明包含连续/多次命中线索");
         if (highChargeText || bigMultiplier) evidence.Add("技能说明包含蓄力或高倍率线索（不等同于已知触发系数）");
         if (meleeUsefulText) evidence.Add("角色机制或主要技能提示近距离作战");

@@ -1,16 +1,8 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
-using System.Linq;
-using System.Runtime.CompilerServices;
-using BepInEx;
 using RoR2;
-using RoR2.Skills;
 using UnityEngine;
-using UnityEngine.UI;
-using UnityEngine.AddressableAssets;
 using HarmonyLib;
-using BeginnerBuilds;
 namespace BeginnerBuilds {
 [HarmonyPatch(typeof(RoR2.UI.PickupPickerPanel), "SetPickupOptions")]
 static class PickerPatch {
@@ -18,7 +10,7 @@ static class PickerPatch {
     /// Parameter __0 binds to the first argument of SetPickupOptions, the option array. The bridge
     /// is reused per panel, so repeated calls only reset its state.
     /// </summary>
-    static void Postfix(RoR2.UI.PickupPickerPanel __instance, RoR2.PickupPickerController.Option[] __0) {
+    static void Postfix(RoR2.UI.PickupPickerPanel __instance, PickupPickerController.Option[] __0) {
         if (!Plugin.Instance || !__instance) return;
         var bridge = __instance.GetComponent<AdvisorPickerBridge>();
         if (!bridge) bridge = __instance.gameObject.AddComponent<AdvisorPickerBridge>();
@@ -27,8 +19,8 @@ static class PickerPatch {
 }
 public sealed class AdvisorPickerBridge : MonoBehaviour {
     internal RoR2.UI.PickupPickerPanel Panel;
-    internal RoR2.PickupPickerController.Option[] Options;
-    readonly System.Collections.Generic.List<NativePickerMark> marks = new System.Collections.Generic.List<NativePickerMark>();
+    internal PickupPickerController.Option[] Options;
+    readonly List<NativePickerMark> marks = new List<NativePickerMark>();
     float next;
     int version=-1,lastAvailability;
     bool dirty=true,failed;
@@ -36,7 +28,7 @@ public sealed class AdvisorPickerBridge : MonoBehaviour {
     /// A picker counts as a command menu only when its controller object name contains this text.
     /// </summary>
     internal bool IsCommand { get { return Panel && Panel.pickerController && Panel.pickerController.name.IndexOf("CommandCube", StringComparison.OrdinalIgnoreCase) >= 0; } }
-    internal void Set(RoR2.UI.PickupPickerPanel panel, RoR2.PickupPickerController.Option[] options)
+    internal void Set(RoR2.UI.PickupPickerPanel panel, PickupPickerController.Option[] options)
     {
         // Old marks are removed before new options are bound, because they belong to the previous
         // button set.

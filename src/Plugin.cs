@@ -133,7 +133,7 @@ namespace BeginnerBuilds
             if (growth == null) return header + "符合当前流派的主动装备建议；是否替换仍由你选择。";
             return header + AdvicePresentation.Strength(best) + "\n已有 " + growth.Have + " / 软参考 " + growth.SoftGoal + " · " + growth.Category + " · " + growth.Basis + "\n" + AdvicePresentation.StackTip(growth) + "。" + AdvicePresentation.ShortReason(growth) + (detailInPicker.Value ? "\n" + growth.Reason + "\n" + growth.Marginal : "") + "\n等级是本次相对优先级；F2可查看联动与计算条件。";
         }
-        internal void PickerFailure(System.Exception ex) {
+        internal void PickerFailure(Exception ex) {
             if (pickerErrorLogged) return;
             pickerErrorLogged = true;
             RecordUiIncident("统率标记已回退原版", ex);
@@ -143,7 +143,7 @@ namespace BeginnerBuilds
         // Diagnostics only: the observer changes no drop odds, pools, loot, or inventories.
         readonly DropLedger dropLedger = new DropLedger();
         Run observedRun;
-        System.DateTime dropObservationSince;
+        DateTime dropObservationSince;
         bool dropObservationFailed;
         void EnsureDropRun() {
             // The ledger resets whenever Run.instance changes, leaving a run included, because
@@ -151,7 +151,7 @@ namespace BeginnerBuilds
             if (observedRun == Run.instance) return;
             observedRun = Run.instance;
             dropLedger.Reset();
-            dropObservationSince = System.DateTime.UtcNow;
+            dropObservationSince = DateTime.UtcNow;
             dropObservationFailed = false;
         }
         internal void ObserveDrop(UniquePickup state, bool cube) {
@@ -200,8 +200,8 @@ namespace BeginnerBuilds
 
         IconAssets iconAssets;
 
-        UnityEngine.Sprite ItemIcon(ItemDef def) { return iconAssets?.Item(def); }
-        UnityEngine.Sprite EquipmentIcon(EquipmentDef def) { return iconAssets?.Equipment(def); }
+        Sprite ItemIcon(ItemDef def) { return iconAssets?.Item(def); }
+        Sprite EquipmentIcon(EquipmentDef def) { return iconAssets?.Equipment(def); }
 
         readonly HashSet<NativeAdviceHud> nativeHuds = new HashSet<NativeAdviceHud>();
         bool nativeHudErrorLogged;
@@ -220,7 +220,7 @@ namespace BeginnerBuilds
             nativeHuds.Remove(view);
         }
 
-        internal void NativeHudFailure(System.Exception ex) {
+        internal void NativeHudFailure(Exception ex) {
             if (nativeHudErrorLogged) return;
             nativeHudErrorLogged = true;
             RecordUiIncident("推荐HUD已隐藏，F2仍可使用", ex);
@@ -309,7 +309,7 @@ namespace BeginnerBuilds
 
         void RefreshSafely() {
             try { Refresh(); analysisErrorLogged = false; }
-            catch (System.Exception ex) {
+            catch (Exception ex) {
                 if (!analysisErrorLogged) { RecordUiIncident("角色分析异常", ex); analysisErrorLogged = true; }
                 plan = null; growthPicks.Clear(); routeOptions.Clear(); transition = null; confirm = false; autoArmed = false; pending.Clear();
                 status = "角色分析暂时失败，已暂停推荐和自动配置；F2仍可关闭或导出诊断。";
@@ -363,9 +363,9 @@ namespace BeginnerBuilds
             return (top == null ? "本次没有足够依据的候选" : top.Category == "恢复" || top.Category == "防护" ? "先补容错，再追求伤害" : top.Category == "机动" ? "先补跑图与躲避能力" : "优先完善当前输出与清怪手段") + "。先看本次物品品质，再拿对应推荐；参考数量不是一次要拿满。";
         }
 
-        void RecordUiIncident(string area, System.Exception ex) {
+        void RecordUiIncident(string area, Exception ex) {
             recoveries++;
-            string entry = System.DateTime.Now.ToString("HH:mm:ss") + " " + area + "：" + ex.GetType().Name + " " + ex.Message;
+            string entry = DateTime.Now.ToString("HH:mm:ss") + " " + area + "：" + ex.GetType().Name + " " + ex.Message;
             uiIncidents.Enqueue(entry);
             while (uiIncidents.Count > 12) uiIncidents.Dequeue();
             Logger.LogWarning(entry);
@@ -385,11 +385,11 @@ namespace BeginnerBuilds
         void TickNativeMenuSafe()
         {
             try { TickNativeMenu(); }
-            catch (System.Exception ex)
+            catch (Exception ex)
             {
                 RecordUiIncident("F2异常恢复", ex);
-                try { ReleaseModal(); } catch (System.Exception releaseError) { Logger.LogError(releaseError); }
-                try { if (menu != null) menu.Dispose(); } catch (System.Exception disposeError) { Logger.LogError(disposeError); }
+                try { ReleaseModal(); } catch (Exception releaseError) { Logger.LogError(releaseError); }
+                try { if (menu != null) menu.Dispose(); } catch (Exception disposeError) { Logger.LogError(disposeError); }
                 menu = null;
                 // Roots are matched by name, so a root from a constructor that failed or a menu
                 // that was discarded is removed too. Destroy is deferred to the end of the frame,
@@ -413,10 +413,10 @@ namespace BeginnerBuilds
             // changed input state earlier in the frame.
             if (!OwnsModalInput || menu == null) return;
             try { menuInput.Acquire(menu.EventSystem); }
-            catch (System.Exception ex)
+            catch (Exception ex)
             {
                 RecordUiIncident("输入恢复", ex);
-                try { ReleaseModal(); } catch (System.Exception releaseError) { Logger.LogError(releaseError); }
+                try { ReleaseModal(); } catch (Exception releaseError) { Logger.LogError(releaseError); }
             }
         }
 
@@ -428,8 +428,8 @@ namespace BeginnerBuilds
             // A lease still held when the menu no longer owns input is force-released and logged.
             if (menuInput.Active && !OwnsModalInput)
             {
-                RecordUiIncident("输入占用自检", new System.InvalidOperationException("界面已退出，输入占用尚未释放"));
-                try { ReleaseModal(); } catch (System.Exception ex) { Logger.LogError(ex); }
+                RecordUiIncident("输入占用自检", new InvalidOperationException("界面已退出，输入占用尚未释放"));
+                try { ReleaseModal(); } catch (Exception ex) { Logger.LogError(ex); }
             }
             uiHealth = (menuInput.Active == OwnsModalInput ? "当前助手输入状态一致" : "界面正在切换，稍后复核") + "；累计异常恢复 " + recoveries + " 次";
         }
@@ -438,7 +438,7 @@ namespace BeginnerBuilds
         {
             autoArmed = false;
             pending.Clear();
-            try { ReleaseModal(); } catch (System.Exception ex) { Logger.LogError(ex); }
+            try { ReleaseModal(); } catch (Exception ex) { Logger.LogError(ex); }
             // Pickers return to their vanilla state whenever the plugin is disabled.
             foreach (AdvisorPickerBridge bridge in UnityEngine.Object.FindObjectsOfType<AdvisorPickerBridge>()) bridge.Restore();
         }
@@ -1167,7 +1167,7 @@ namespace BeginnerBuilds
                 FindFont();
                 // If this throws, the root is already parented under the plugin with menu still
                 // null. TickNativeMenuSafe then finds and destroys it by its object name.
-                if (!nativeFont) throw new System.InvalidOperationException("游戏字体尚未就绪；已取消界面接管，请稍后再按F2。");
+                if (!nativeFont) throw new InvalidOperationException("游戏字体尚未就绪；已取消界面接管，请稍后再按F2。");
                 shade = Panel("ModalBlocker", canvasRect, 0, 0, 1600, 900, new Color(0, 0, 0, .68f));
                 Stretch(shade.rectTransform); shade.raycastTarget = true;
                 shell = Box("Menu", canvasRect);
@@ -1577,7 +1577,7 @@ namespace BeginnerBuilds
                 y += 50;
                 if (!string.IsNullOrWhiteSpace(p.search))
                 {
-                    foreach (ItemDef item in RoR2.ItemCatalog.allItemDefs.Where(d => d && !d.hidden && d.tier != ItemTier.NoTier && (Plugin.Chinese(d.nameToken).IndexOf(p.search, StringComparison.OrdinalIgnoreCase) >= 0 || d.name.IndexOf(p.search, StringComparison.OrdinalIgnoreCase) >= 0)).Take(12))
+                    foreach (ItemDef item in ItemCatalog.allItemDefs.Where(d => d && !d.hidden && d.tier != ItemTier.NoTier && (Plugin.Chinese(d.nameToken).IndexOf(p.search, StringComparison.OrdinalIgnoreCase) >= 0 || d.name.IndexOf(p.search, StringComparison.OrdinalIgnoreCase) >= 0)).Take(12))
                     {
                         ItemDef chosen = item;
                         // Names are de-duplicated in the comma list, and the new item's target is
